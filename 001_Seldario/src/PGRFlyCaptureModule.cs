@@ -1,0 +1,9 @@
+namespace Seldario
+{
+    /// <summary>
+    /// No members, so this type carries no behaviour.
+    /// </summary>
+    class PGRFlyCaptureModule
+    {
+    }
+}
