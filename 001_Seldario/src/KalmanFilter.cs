@@ -35,8 +35,7 @@ namespace Seldario
 
             CvInvoke.cvSetIdentity(m_kalman.ProcessNoiseCovariance, new MCvScalar(1));
             m_kalman.ProcessNoiseCovariance.Data.SetValue(filterDesc.process_noise_cov_1, 0, 0);
-            // Sets entry (1,0), not (1,1), so the diagonal keeps 1 there.
-            m_kalman.ProcessNoiseCovariance.Data.SetValue(filterDesc.process_noise_cov_2, 1, 0);
+            m_kalman.ProcessNoiseCovariance.Data.SetValue(filterDesc.process_noise_cov_2, 1, 1);
 
             CvInvoke.cvSetIdentity(m_kalman.MeasurementNoiseCovariance, new MCvScalar(1.0e-5));
             m_kalman.MeasurementNoiseCovariance.Data.SetValue(filterDesc.measurement_noise_cov, 0, 0);

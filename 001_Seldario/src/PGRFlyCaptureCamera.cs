@@ -182,14 +182,6 @@ namespace Seldario
         public FlyCapturePixelFormat pixelFormat;
         public long ulReserved;
     }
-    [StructLayout(LayoutKind.Sequential)]
-    public struct RGBQUAD
-    {
-        byte rgbBlue;
-        byte rgbGreen;
-        byte rgbRed;
-        byte rgbReserved;
-    }
 
     /// <summary>
     /// Layout mirrors the GDI header; biSize is set to 40, the size of this header.

@@ -63,8 +63,8 @@ namespace Seldario
         /// <param name="points"> pass by reference</param>
         public void getImagePoints(int id, ref Vector2[] points)
         {
-            // Takes the lock because pose estimation may call from another thread, but the buffer
-            // is never written under this lock, so readers can see a half-updated set of points.
+            // Takes the lock because pose estimation may call from another thread; TrackingLoop
+            // writes the buffer under the same lock.
             lock (m_imagePointsLock) // could be used from other thread
             {
                 // Copies exactly ImageElements.MAX points, so the caller's array must hold at
@@ -361,6 +361,8 @@ namespace Seldario
                     // update poseEstimate cache
                     foreach (KeyValuePair<int, Vector2[]> point in m_recognizedImagePoints)
                     {
+                            lock (m_imagePointsLock)
+                                m_markerImagePointsBuffer[point.Key] = point.Value;
                             // This loop sends the same array ImageElements.MAX times.
                             for (int i = 0; i < (int)ImageElements.MAX; i++)
                                 m_poseEstimateDict[point.Key].UpdateImagePoints(point.Value);
