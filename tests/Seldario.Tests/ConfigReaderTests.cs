@@ -64,7 +64,7 @@ namespace Seldario.Tests
 
             Assert.Equal("", error);
             Assert.Equal(new[] { "dragonfly 1024x768", "Wiimote" }, trackers.ConvertAll(t => t.CameraModel));
-            Assert.Equal(new Vector3(0, 200, 50), trackers[0].Translation);
+            Assert.Equal(new Vector3(0, 150, 200), trackers[0].Translation);
             Assert.Equal(0.001f, trackers[0].Scale);
             Assert.Equal("-z", trackers[1].ZAxis);
 

@@ -47,7 +47,7 @@ namespace Seldario.Tests
             manager.StartTracking();
             // The camera looks at the viewer: its x and y turn round, and its z points out of
             // the screen. The tracker's translation places it in the world, in metres.
-            Vector3 eye = new Vector3(-HeadPose.X, -HeadPose.Y, HeadPose.Z) * 0.001f + new Vector3(0, 0.2f, 0.05f);
+            Vector3 eye = new Vector3(-HeadPose.X, -HeadPose.Y, HeadPose.Z) * 0.001f + new Vector3(0, 0.15f, 0.2f);
             try
             {
                 Scene.WaitFor(() => Vector3.Distance(manager.GetProxyTransform(0).Translation, eye) < 0.002f, manager.Update);
@@ -61,7 +61,7 @@ namespace Seldario.Tests
             Scene.Near(eye, manager.GetDeviceTranslation(0), 0.002f);
             Scene.Near(eye, manager.GetDeviceTransform(0).Translation, 0.002f);
             // No Wiimote: the model stays where the Wiimote is.
-            Scene.Near(new Vector3(0, -0.2f, -0.1f), manager.GetProxyTransform(1).Translation, 1e-5f);
+            Scene.Near(new Vector3(0, 0, -0.4f), manager.GetProxyTransform(1).Translation, 1e-5f);
         }
 
         [Fact]
