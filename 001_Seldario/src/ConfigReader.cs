@@ -12,7 +12,7 @@ namespace Seldario
     {
         /// <summary>
         /// Reads every camera element from the cameras file. Any exception, including a missing
-        /// file or bad number, is swallowed and yields the cameras parsed so far.
+        /// file or bad number, reports one error and yields the cameras parsed so far.
         /// </summary>
         static public List<CaptureCameraDesc> ReadCameraDesc()
         {
@@ -88,6 +88,7 @@ namespace Seldario
             }
             catch (Exception)
             {
+                ErrorHandler.Report("Error parsing camera config file!");
             }
             return cameraDescList;
         }
@@ -259,9 +260,7 @@ namespace Seldario
                 // the data filters are never loaded.
                 XmlNodeList markerNodes = doc.GetElementsByTagName("MarkerBody")[0].ChildNodes;
                 MarkerBodyDesc markerBodyDesc = null;
-                // Text or comment child nodes are also visited; before any body is created
-                // markerBodyDesc is null and the name lookup throws, and afterwards the previous
-                // body is reused.
+                // Child nodes other than the two body kinds, such as comments, are skipped.
                 foreach (XmlNode markerNode in markerNodes)
                 {
                     // type TCam
@@ -278,6 +277,10 @@ namespace Seldario
                     else if (markerNode.Name == "WiiMarkerBody")
                     {
                         markerBodyDesc = new MarkerBodyDesc();
+                    }
+                    else
+                    {
+                        continue;
                     }
 
                     markerBodyDesc.Name = markerNode.Attributes.GetNamedItem("name").Value;

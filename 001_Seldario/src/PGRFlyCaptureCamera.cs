@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using Tgex;
 
 
 namespace Seldario
@@ -256,7 +257,7 @@ namespace Seldario
         public static extern int  flycaptureConvertImage(int flycapContext, ref FlyCaptureImage image, ref FlyCaptureImage imageConvert);
 
         [DllImport("pgrflycapture.dll")]
-        public static extern int flycaptureSetCameraProperty(int flycapContext, FlyCaptureProperty cameraProperty, long lValueA, long lValueB, bool bAuto);
+        public static extern int flycaptureSetCameraProperty(int flycapContext, FlyCaptureProperty cameraProperty, int lValueA, int lValueB, bool bAuto);
 
          [DllImport("gdi32.dll")]
          public static extern unsafe int CreateDIBSection(int* hDC, ref BITMAPINFO pBitmapInfo, int un, ref byte* lplpVoid,
@@ -291,11 +292,12 @@ namespace Seldario
         }
 
         /// <summary>
-        /// Every error path calls this with the failing function name; its body is empty, so the
-        /// error is only reflected by the early return.
+        /// Every error path calls this with the failing function name; it reports the function and
+        /// its error code, and the caller then returns early.
         /// </summary>
         private static void reportError(int ret, string fname)
         {
+            ErrorHandler.Report(fname + " failed with error " + ret);
         }
         #endregion
 
@@ -399,9 +401,8 @@ namespace Seldario
                 Console.Write("Model: Colour " + flycapInfo.pszModelString + "\nSerial #: " + flycapInfo.SerialNumber + "\n");
             }
 
-            // Called with width first, but the helper takes rows then columns, so the DIB is sized
-            // height by width in its header.
-            InitBitmapStructure(cameraDesc.width, cameraDesc.height, ref flycapRGBImage);
+            // The helper takes rows then columns.
+            InitBitmapStructure(cameraDesc.height, cameraDesc.width, ref flycapRGBImage);
             flycapRGBImage.pixelFormat = FlyCapturePixelFormat.FLYCAPTURE_BGR;
         }
 

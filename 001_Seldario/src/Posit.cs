@@ -146,16 +146,15 @@ namespace Seldario
         }
 
         /// <summary>
-        /// TryEnter avoids blocking the caller; if the lock is busy the pulse is skipped and the
-        /// loop ends on its next check.
+        /// Clears the flag and pulses under the lock, so the worker either sees the flag before it
+        /// would wait or is woken from its wait.
         /// </summary>
         public void StopEstimation()
         {
-            m_doPosit = false;
-            if (Monitor.TryEnter(m_imagePointsLock))
+            lock (m_imagePointsLock)
             {
+                m_doPosit = false;
                 Monitor.Pulse(m_imagePointsLock);
-                Monitor.Exit(m_imagePointsLock);
             }
             
         }
@@ -166,7 +165,7 @@ namespace Seldario
             {
                 lock (m_imagePointsLock)
                 {
-                    if (!m_imagePointsUpdate)
+                    if (!m_imagePointsUpdate && m_doPosit)
                     {
                         // A single Wait without a loop: after StopEstimation's pulse, the worker
                         // runs one more pass on the old points before it exits.
@@ -211,8 +210,8 @@ namespace Seldario
 
                 //compute estimation error
                 float error = SquareError(POSITTrans, m_previousPosition);
-                // A squared jump above 5000 is dropped, but only for 10 frames in total. The
-                // counter is never reset, so after that every frame is accepted.
+                // A squared jump above 5000 from the last accepted position is dropped, for up to
+                // 10 frames in a row; an accepted frame resets the count.
                 if (error > 5000 && m_errorCount < 10)  // 10 chances for a mistake
                 {
                     m_errorCount++;
@@ -223,6 +222,8 @@ namespace Seldario
                 translation.X = (float)POSITTrans[0];
                 translation.Y = (float)POSITTrans[1];
                 translation.Z = (float)POSITTrans[2];
+                m_previousPosition = translation;
+                m_errorCount = 0;
                 translation *= m_scale;
 
                 for (int i = 0; i < 3; i++)

@@ -254,8 +254,8 @@ namespace Seldario
             MCvPoint2D32f[] imageMarkers = new MCvPoint2D32f[255];
             IntPtr storage;
             storage = new IntPtr();
-            // A single storage block is reused for every frame and released only when the loop
-            // ends, so contour memory builds up inside it.
+            // A single storage is reused for every frame, cleared after each frame and released
+            // when the loop ends.
             storage = CvInvoke.cvCreateMemStorage(1000);
            
             while (m_isTracking)
@@ -265,9 +265,9 @@ namespace Seldario
                 IntPtr iplImage;
                 iplImage = new IntPtr();
                 MCvSize imageSize = new MCvSize(m_cameraDesc.width, m_cameraDesc.height);
-                // A header and buffer are allocated for every frame; the buffer pointer is then
-                // replaced with the camera's buffer.
-                iplImage = CvInvoke.cvCreateImage(imageSize, Emgu.CV.CvEnum.IPL_DEPTH.IPL_DEPTH_8U, 1);
+                // Only a header is allocated for every frame; its data pointer is then set to the
+                // camera's buffer.
+                iplImage = CvInvoke.cvCreateImageHeader(imageSize, Emgu.CV.CvEnum.IPL_DEPTH.IPL_DEPTH_8U, 1);
                 image = (MIplImage)Marshal.PtrToStructure(iplImage, typeof(MIplImage));                
                 image.imageData = m_camera.GrabImage();
                 // Writes the patched header back so that OpenCV reads the camera data.
@@ -329,9 +329,9 @@ namespace Seldario
 
                 // free some cache
                 CvInvoke.cvReleaseImage(ref grayImage);
-                // Releasing the header also releases the pixel pointer, which came from the
-                // camera.
-                CvInvoke.cvReleaseImage(ref iplImage);
+                // Only the header is released; the pixels belong to the camera.
+                CvInvoke.cvReleaseImageHeader(ref iplImage);
+                CvInvoke.cvClearMemStorage(storage);
 
                 // After this call the points are relative to the principal point and in pixelSize
                 // units, not in pixels.

@@ -175,8 +175,8 @@ namespace Seldario
                 {
                     wm.Connect();
                     wm.SetReportType(InputReport.IRAccel, true);
-                    // The LED pattern shows which instance owns the remote.
-                    wm.SetLEDs(m_wiimoteId);
+                    // One LED, numbered after the instance, shows which instance owns the remote.
+                    wm.SetLEDs(1 << m_wiimoteId);
                 }
                 catch
                 {

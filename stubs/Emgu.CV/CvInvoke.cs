@@ -19,10 +19,10 @@ namespace Emgu.CV
         }
 
         /// <summary>
-        /// Allocates an MIplImage header and a zeroed buffer of widthStep * height bytes in
-        /// unmanaged memory, with widthStep = width * channels * bytes per channel.
+        /// Allocates an MIplImage header in unmanaged memory, with no data and widthStep = width *
+        /// channels * bytes per channel.
         /// </summary>
-        public static unsafe IntPtr cvCreateImage(MCvSize size, IPL_DEPTH depth, int channels)
+        public static unsafe IntPtr cvCreateImageHeader(MCvSize size, IPL_DEPTH depth, int channels)
         {
             MIplImage* img = (MIplImage*)NativeMemory.AllocZeroed((nuint)sizeof(MIplImage));
             img->nSize = sizeof(MIplImage);
@@ -32,9 +32,23 @@ namespace Emgu.CV
             img->height = size.height;
             img->widthStep = size.width * channels * ((int)depth / 8);
             img->imageSize = img->widthStep * size.height;
+            return (IntPtr)img;
+        }
+
+        /// <summary>Allocates a header and a zeroed buffer of widthStep * height bytes.</summary>
+        public static unsafe IntPtr cvCreateImage(MCvSize size, IPL_DEPTH depth, int channels)
+        {
+            MIplImage* img = (MIplImage*)cvCreateImageHeader(size, depth, channels);
             img->imageDataOrigin = (IntPtr)NativeMemory.AllocZeroed((nuint)img->imageSize);
             img->imageData = img->imageDataOrigin;
             return (IntPtr)img;
+        }
+
+        /// <summary>Frees only the header, then sets image to zero. A zero pointer is ignored.</summary>
+        public static unsafe void cvReleaseImageHeader(ref IntPtr image)
+        {
+            NativeMemory.Free((void*)image);
+            image = IntPtr.Zero;
         }
 
         /// <summary>
@@ -46,8 +60,7 @@ namespace Emgu.CV
             if (image == IntPtr.Zero)
                 return;
             NativeMemory.Free((void*)((MIplImage*)image)->imageDataOrigin);
-            NativeMemory.Free((void*)image);
-            image = IntPtr.Zero;
+            cvReleaseImageHeader(ref image);
         }
 
         /// <summary>
@@ -76,6 +89,12 @@ namespace Emgu.CV
         public static IntPtr cvCreateMemStorage(int blockSize)
         {
             return GCHandle.ToIntPtr(GCHandle.Alloc(new MemStorage(blockSize)));
+        }
+
+        /// <summary>Frees everything made in the storage; the storage stays usable.</summary>
+        public static void cvClearMemStorage(IntPtr storage)
+        {
+            ((MemStorage)GCHandle.FromIntPtr(storage).Target).Free();
         }
 
         /// <summary>Frees the storage and everything in it, then sets storage to zero.</summary>

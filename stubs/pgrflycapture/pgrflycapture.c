@@ -1,8 +1,9 @@
 /*
  * Stand-in for pgrflycapture.dll, Point Grey's FlyCapture SDK, together with the camera it drives.
  * Only the functions that 001_Seldario/src/PGRFlyCaptureCamera.cs calls are here, with parameters
- * and structs as .NET marshals that file's declarations (int context handles, 64-bit long,
- * 4-byte BOOL, 1-byte chars for the ByValTStr model string).
+ * and structs as .NET marshals that file's declarations (int context handles, int property values
+ * as Windows' 32-bit long, a 64-bit reserved image field, 4-byte BOOL, 1-byte chars for the
+ * ByValTStr model string).
  *
  * One black-and-white DragonFly is always attached as camera 0. Each grab waits for the next frame
  * at the started frame rate and returns an 8-bit mono frame of the video mode's size: the binary
@@ -221,7 +222,7 @@ int flycaptureDestroyContext(int context)
     return FC_OK;
 }
 
-int flycaptureSetCameraProperty(int context, int property, long long valueA, long long valueB, int bAuto)
+int flycaptureSetCameraProperty(int context, int property, int valueA, int valueB, int bAuto)
 {
     Context *c = get(context);
     if (!c) return FC_INVALID_CONTEXT;

@@ -55,10 +55,12 @@ namespace Seldario.Tests
         [Fact]
         public void ReadTrackerConfig_ReadsTheDemoTrackers_WithMarkerPointsMovedByTheirBody()
         {
-            // The head body turned a quarter turn about y and moved, as a config may place it.
+            // The head body turned a quarter turn about y and moved, as a config may place it, and
+            // a comment among the bodies.
             string tracker = DemoConfig("tracker.xml").Replace(
                 "barLength=\"150\" nearClip=\"300\" farClip=\"1500\" translation=\"0,0,0\" rotation=\"0,0,0\"",
-                "barLength=\"150\" nearClip=\"300\" farClip=\"1500\" translation=\"10,20,30\" rotation=\"0,1.5707964,0\"");
+                "barLength=\"150\" nearClip=\"300\" farClip=\"1500\" translation=\"10,20,30\" rotation=\"0,1.5707964,0\"")
+                .Replace("<MarkerBody>", "<MarkerBody><!-- head, then beacon -->");
             string error = ReadTrackerConfig(tracker, out List<MarkerBodyDesc> bodies, out List<MarkerTrackerDesc> trackers,
                 out List<TrackedDeviceDesc> devices, out List<TrackerProxyDesc> proxies, out List<DataFilterDesc> filters);
 

@@ -169,7 +169,7 @@ namespace Seldario.Tests
         }
 
         [Fact]
-        public void PGRFlyCaptureCamera_GrabsTheFrameOnlyWhileCapturing()
+        public void PGRFlyCaptureCamera_GrabsTheFrameOnlyWhileCapturing_AndReportsAFailedCall()
         {
             byte[] pixels = new byte[Scene.Width * Scene.Height];
             for (int i = 0; i < pixels.Length; i++)
@@ -187,8 +187,10 @@ namespace Seldario.Tests
             camera.StopCapture();
             Assert.Equal(IntPtr.Zero, camera.GrabImage());
             camera.CloseCamera();
+            string error = Scene.InConfigFolder(new Dictionary<string, string>(), camera.CloseCamera);
 
             Assert.Equal(pixels, grabbed);
+            Assert.Contains("flycaptureDestroyContext failed", error);
         }
     }
 }
